@@ -376,6 +376,9 @@ namespace AutoUpdater
 
         public static void Start(String unparsed, bool letUserSelectRemindLater, int remindLaterAt, RemindLaterFormat remindLaterFormat)
         {
+            _letUserSelectRemindLater = letUserSelectRemindLater;
+            _remindLaterAt = remindLaterAt;
+            _remindLaterFormat = remindLaterFormat;
             myUpdateStack.Push(unparsed); 
             _msapp.MessageCenter.AddMessage("Starting AutoUpdate.", unparsed, MsdMessageCenterPriority.Info, false);
             
@@ -530,6 +533,10 @@ namespace AutoUpdater
                 _msapp.MessageCenter.AddMessage("Update Info not parseable.", "Xml format wrong:" + _appCastUrl, MsdMessageCenterPriority.Error, false);
                 return null;
             }
+            finally
+            {
+                responsec.Close(); //frees the connection for the next check
+            }
         }
 
         public static void debugInfo(string s)
@@ -573,6 +580,7 @@ namespace AutoUpdater
             if (receivedAppCastDocument == null) return false;
 
             _skippingAllowed = false;
+            _realinstalledVersion = null;
             
             //versionsproblem 
             readCompanyAndProduct(receivedAppCastDocument);
