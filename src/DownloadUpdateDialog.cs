@@ -26,7 +26,13 @@ namespace AutoUpdater
             Controls.Add(progressBar);
 
             WebClient client = new WebClient(); //raises its events on a pool thread, which hands them to this dialog
-            client.DownloadProgressChanged += (s, e) => BeginInvoke((Action)(() => progressBar.Value = e.ProgressPercentage));
+            int percent = 0;
+            client.DownloadProgressChanged += (s, e) =>
+            {
+                if (e.ProgressPercentage == percent) return; //only what the bar shows, not every block
+                percent = e.ProgressPercentage;
+                BeginInvoke((Action)(() => progressBar.Value = e.ProgressPercentage));
+            };
             client.DownloadFileCompleted += (s, e) =>
             {
                 if (e.Cancelled) return; //the dialog was closed

@@ -25,7 +25,17 @@ namespace AutoUpdater
             Controls.Add(panel);
 
             LinkLabel link = new LinkLabel { Text = changelog, AutoSize = true };
-            link.LinkClicked += (s, e) => Process.Start(changelog);
+            link.LinkClicked += (s, e) =>
+            {
+                try
+                {
+                    Process.Start(changelog);
+                }
+                catch (Exception ex) //no browser
+                {
+                    AutoUpdater.debugInfo("Could not open " + changelog + ": " + ex.Message);
+                }
+            };
             NumericUpDown remindAt = new NumericUpDown { Maximum = 24, Value = remindLaterAt, Enabled = letUserSelectRemindLater, Width = 50 };
             ComboBox remindFormat = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Enabled = letUserSelectRemindLater };
             remindFormat.Items.AddRange(new object[] { AutoUpdater.RemindLaterFormat.Minutes, AutoUpdater.RemindLaterFormat.Hours, AutoUpdater.RemindLaterFormat.Days });
