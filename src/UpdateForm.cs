@@ -9,7 +9,7 @@ namespace AutoUpdater
 {
     public class UpdateForm : Form
     {
-        bool _released; //doRegistry und doRegistry_Skip pulsen selbst, jeder andere Ausweg pulst hier genau einmal
+        bool _released; //doRegistry and doRegistry_Skip pulse by themselves, every other way out pulses here, once
 
         public UpdateForm(XmlNode item, string appCastUrl, string currentVersion, string installedVersion, int remindLaterAt, AutoUpdater.RemindLaterFormat remindLaterFormat, bool letUserSelectRemindLater)
         {
@@ -36,7 +36,7 @@ namespace AutoUpdater
                     AutoUpdater.debugInfo("Could not open " + changelog + ": " + ex.Message);
                 }
             };
-            NumericUpDown remindAt = new NumericUpDown { Maximum = 24, Value = remindLaterAt, Enabled = letUserSelectRemindLater, Width = 50 };
+            NumericUpDown remindAt = new NumericUpDown { Maximum = 24, Value = remindLaterAt, Enabled = letUserSelectRemindLater, Width = 50 }; //Task.Delay waits 24 days at most
             ComboBox remindFormat = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Enabled = letUserSelectRemindLater };
             remindFormat.Items.AddRange(new object[] { AutoUpdater.RemindLaterFormat.Minutes, AutoUpdater.RemindLaterFormat.Hours, AutoUpdater.RemindLaterFormat.Days });
             remindFormat.SelectedItem = remindLaterFormat;
@@ -44,7 +44,7 @@ namespace AutoUpdater
             Button update = new Button { Text = "Update", AutoSize = true };
             update.Click += (s, e) =>
             {
-                _released = !AutoUpdater.hasInstallerInfo(); //doRegistry pulst nach dem Kopieren
+                _released = !AutoUpdater.hasInstallerInfo(); //doRegistry pulses after copying
                 AutoUpdater.doUpdate();
                 Close();
             };
@@ -65,7 +65,7 @@ namespace AutoUpdater
             };
             FormClosed += (s, e) =>
             {
-                if (!_released) AutoUpdater.doPulsing(); //der nächste Updatecheck darf laufen
+                if (!_released) AutoUpdater.doPulsing(); //the next update check may run
             };
 
             panel.Controls.Add(new Label { Text = AutoUpdater._appProduct, AutoSize = true, Font = new Font(Font, FontStyle.Bold) });
