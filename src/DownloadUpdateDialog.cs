@@ -25,7 +25,7 @@ namespace AutoUpdater
             ProgressBar progressBar = new ProgressBar { Dock = DockStyle.Fill };
             Controls.Add(progressBar);
 
-            WebClient client = new WebClient(); //raises its events on a pool thread, which hands them to this dialog
+            WebClient client = new WebClient(); //started on a pool thread, it raises its events there, and BeginInvoke hands them to this dialog: Mono posts a form thread's events only to its first form thread
             int percent = 0;
             client.DownloadProgressChanged += (s, e) =>
             {
