@@ -146,9 +146,8 @@ namespace AutoUpdater
         public static String getMDLPath(String name)
         {
             debugInfo("APP PATH FOR:" + name);
-            String str;
             IntPtr ptr = mdlSystem_getApplicationPath(name);
-            str = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(ptr);
+            String str = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(ptr);
 
             debugInfo("APP PATH:" + str);
             return str;
@@ -188,16 +187,14 @@ namespace AutoUpdater
             // <ma> Element has a MicroStation* macro name
             // <ma> element is allowed, if an other file with the same name as described in the ma Element is already loaded, then update this loaded File
 
-            XmlNodeList fileList;
-            fileList = _item.SelectNodes("vba");
+            XmlNodeList fileList = _item.SelectNodes("vba");
             foreach (XmlNode n in fileList)
             {
                 String fname = Path.GetFileNameWithoutExtension(n.InnerText);
                 if (isVBALoaded(fname))
                 {
                     VBProject a = getVBAProject(fname);
-                    String newdir = Path.GetDirectoryName(a.FileName);
-                    defaultinstallerdir = newdir;
+                    defaultinstallerdir = Path.GetDirectoryName(a.FileName);
                 }
                 else
                 {
@@ -212,8 +209,7 @@ namespace AutoUpdater
                 if (isMdlLoaded(fname))
                 {
                     String fullpath = getMDLPath(fname);
-                    String newdir = Path.GetDirectoryName(fullpath);
-                    defaultinstallerdir = newdir;
+                    defaultinstallerdir = Path.GetDirectoryName(fullpath);
                 }
                 else
                 {
@@ -225,8 +221,7 @@ namespace AutoUpdater
         public static void doCommands(String tname)
         {
 
-            XmlNodeList fileList;
-            fileList = _item.SelectNodes(tname);
+            XmlNodeList fileList = _item.SelectNodes(tname);
             foreach (XmlNode n in fileList)
             {
                 String command = n.InnerText;
@@ -300,8 +295,7 @@ namespace AutoUpdater
 
         public static void doFiles(String tname)
         {
-            XmlNodeList fileList;
-            fileList = _item.SelectNodes(tname);
+            XmlNodeList fileList = _item.SelectNodes(tname);
             foreach (XmlNode n in fileList)
             {
                 doSingleFile(n);
@@ -430,9 +424,9 @@ namespace AutoUpdater
 
         public static Boolean hasAnyInstallInfo(XmlNode node)
         {
-            XmlNode titleNode = (XmlNode)node.SelectSingleNode("installer");
+            XmlNode titleNode = node.SelectSingleNode("installer");
             if (titleNode != null) return true;
-            titleNode = (XmlNode)node.SelectSingleNode("file");
+            titleNode = node.SelectSingleNode("file");
             if (titleNode != null) return true;
             return false;
                 
@@ -440,10 +434,10 @@ namespace AutoUpdater
 
         public static bool readCompanyAndProduct(XmlDocument receivedAppCastDocument)
         {
-                XmlNode item = (XmlNode)receivedAppCastDocument.SelectSingleNode("autoupdater");
-                XmlNode productNode = (XmlNode)item.SelectSingleNode("product");
+                XmlNode item = receivedAppCastDocument.SelectSingleNode("autoupdater");
+                XmlNode productNode = item.SelectSingleNode("product");
                 _appProduct = productNode != null ? productNode.InnerText : "";
-                XmlNode companyNode = (XmlNode)item.SelectSingleNode("company");
+                XmlNode companyNode = item.SelectSingleNode("company");
                 _appCompany = companyNode != null ? companyNode.InnerText : "";
                 return true;
         }
@@ -458,23 +452,22 @@ namespace AutoUpdater
                 debugInfo("COUNT:" + cfgItems.Count);
                 foreach (XmlNode n in cfgItems)
                 {
-                    XmlNode xmlNode = (XmlNode)n.SelectSingleNode("version");
+                    XmlNode xmlNode = n.SelectSingleNode("version");
                     if(xmlNode != null)
                     {
                         String version = xmlNode.InnerText;
 
-                        string ver = version;
-                        if (compareVersion(ver, _installedVersion) <= 0) //if no new version, stop
+                        if (compareVersion(version, _installedVersion) <= 0) //if no new version, stop
                             continue;
 
-                        _currentVersion = ver;
+                        _currentVersion = version;
                     }
                     else continue;
 
-                    XmlNode titleNode = (XmlNode)n.SelectSingleNode("title");
+                    XmlNode titleNode = n.SelectSingleNode("title");
                     _title = titleNode != null ? titleNode.InnerText : "";
                     
-                    XmlNode changelogNode = (XmlNode)n.SelectSingleNode("changelog");
+                    XmlNode changelogNode = n.SelectSingleNode("changelog");
                     _changeLogUrl = changelogNode != null ? changelogNode.InnerText : "";
 
                     _item = n;
