@@ -39,16 +39,16 @@ namespace AutoUpdater
         static Stack<String> myUpdateStack; //jeder Updatecheck wird per MDLCommand aufgerufen
         static BackgroundWorker _backgroundWorker;
 
-        static String _instance;
+        static String _updateLock;
         static RemindLaterFormat _remindLaterFormat; //entweder Minuten, Stunden oder Tage, um in der Registry zu speichern
 
         public enum RemindLaterFormat { Minutes, Hours, Days };
 
         [DllImport("stdmdlbltin.dll")]
-        public static extern Int32 mdlSystem_getTaskStatistics([MarshalAs(UnmanagedType.U4)] Int32 returnval, [MarshalAs(UnmanagedType.LPStr)] String ll);
+        public static extern Int32 mdlSystem_getTaskStatistics([MarshalAs(UnmanagedType.U4)] Int32 returnval, [MarshalAs(UnmanagedType.LPStr)] String name);
 
         [DllImport("stdmdlbltin.dll")]
-        public static extern IntPtr mdlSystem_getApplicationPath([MarshalAs(UnmanagedType.LPStr)] String ll);
+        public static extern IntPtr mdlSystem_getApplicationPath([MarshalAs(UnmanagedType.LPStr)] String name);
 
         [DllImport("stdmdlbltin.dll")]
         public static extern int mdlVBA_unloadProject([MarshalAs(UnmanagedType.LPStr)] String name);
@@ -63,7 +63,7 @@ namespace AutoUpdater
 
         protected override int Run(string[] commandLine)
         {
-            _instance = "Weiter"; //wir ein einzigartiges Objekt
+            _updateLock = "Weiter"; //wir ein einzigartiges Objekt
             myUpdateStack = new Stack<string>();
 
             _msapp = Utilities.ComApp;
@@ -80,11 +80,11 @@ namespace AutoUpdater
 
         public static void doInstallerUpdateing()
         {
-            String instxml = getSimpleXmlContent(_item, "installer");
-            DownloadUpdateDialog file = new DownloadUpdateDialog("Downloading Installer", instxml);
+            String installerUrl = getSimpleXmlContent(_item, "installer");
+            DownloadUpdateDialog dialog = new DownloadUpdateDialog("Downloading Installer", installerUrl);
             try
             {
-                String fp = file.ShowDialogReturnFileName();
+                String fp = dialog.ShowDialogReturnFileName();
                 _msapp.MessageCenter.AddMessage("Start Updater.", fp, MsdMessageCenterPriority.Info, false);
                 System.Diagnostics.ProcessStartInfo pi = new System.Diagnostics.ProcessStartInfo { FileName = fp, UseShellExecute = true };
                 System.Diagnostics.Process.Start(pi);
@@ -100,8 +100,8 @@ namespace AutoUpdater
 
         public static bool hasInstallerInfo()
         {
-            String instxml = getSimpleXmlContent(_item, "installer");
-            return instxml.Length > 0;
+            String installerUrl = getSimpleXmlContent(_item, "installer");
+            return installerUrl.Length > 0;
         }
 
         public static String getFileName(String path)
@@ -193,8 +193,8 @@ namespace AutoUpdater
                 String fname = Path.GetFileNameWithoutExtension(n.InnerText);
                 if (isVBALoaded(fname))
                 {
-                    VBProject a = getVBAProject(fname);
-                    defaultinstallerdir = Path.GetDirectoryName(a.FileName);
+                    VBProject project = getVBAProject(fname);
+                    defaultinstallerdir = Path.GetDirectoryName(project.FileName);
                 }
                 else
                 {
@@ -236,11 +236,11 @@ namespace AutoUpdater
             String filename = getFileName(url);
             String newpath = "";
 
-            DownloadUpdateDialog d = new DownloadUpdateDialog("Downloading " + filename, url);
+            DownloadUpdateDialog dialog = new DownloadUpdateDialog("Downloading " + filename, url);
 
             try
             {
-                String fp = d.ShowDialogReturnFileName(); //do downloading
+                String fp = dialog.ShowDialogReturnFileName(); //do downloading
 
                 String dir = getDirAttribute(file);
 
@@ -418,16 +418,16 @@ namespace AutoUpdater
 
         public static String getSimpleXmlContent(XmlNode node, string name)
         {
-            XmlNode titleNode = node.SelectSingleNode(name);
-            return titleNode != null ? titleNode.InnerText : "";
+            XmlNode contentNode = node.SelectSingleNode(name);
+            return contentNode != null ? contentNode.InnerText : "";
         }
 
         public static Boolean hasAnyInstallInfo(XmlNode node)
         {
-            XmlNode titleNode = node.SelectSingleNode("installer");
-            if (titleNode != null) return true;
-            titleNode = node.SelectSingleNode("file");
-            if (titleNode != null) return true;
+            XmlNode installNode = node.SelectSingleNode("installer");
+            if (installNode != null) return true;
+            installNode = node.SelectSingleNode("file");
+            if (installNode != null) return true;
             return false;
                 
         }
@@ -452,10 +452,10 @@ namespace AutoUpdater
                 debugInfo("COUNT:" + cfgItems.Count);
                 foreach (XmlNode n in cfgItems)
                 {
-                    XmlNode xmlNode = n.SelectSingleNode("version");
-                    if(xmlNode != null)
+                    XmlNode versionNode = n.SelectSingleNode("version");
+                    if(versionNode != null)
                     {
-                        String version = xmlNode.InnerText;
+                        String version = versionNode.InnerText;
 
                         if (compareVersion(version, _installedVersion) <= 0) //if no new version, stop
                             continue;
@@ -545,8 +545,8 @@ namespace AutoUpdater
 
             while (myUpdateStack.Count > 0)
             {
-                string tmp = myUpdateStack.Pop();
-                string[] parts = tmp.Split(' ');
+                string unparsed = myUpdateStack.Pop();
+                string[] parts = unparsed.Split(' ');
                 _appCastUrl = parts[0];
                 if (parts.Length > 1)
                 {
@@ -555,9 +555,9 @@ namespace AutoUpdater
                 if (runUpdateSequence())
                 {
                     //wait till done
-                    lock (_instance)
+                    lock (_updateLock)
                     {
-                        System.Threading.Monitor.Wait(_instance);
+                        System.Threading.Monitor.Wait(_updateLock);
                     }
 
                 }
@@ -645,9 +645,9 @@ namespace AutoUpdater
         public static void doPulsing()
         {
             //just pulse
-            lock (_instance)
+            lock (_updateLock)
             {
-                System.Threading.Monitor.Pulse(_instance);
+                System.Threading.Monitor.Pulse(_updateLock);
             }
 
         }
